@@ -169,7 +169,7 @@ namespace thread_class
             // / 3 with integer division; 99999999 * 5 still fits in an int. For example, 30000000
             // gives 50000000.
             int resultat_i = ((calcul_i * 5) - (calcul_i / 100000000) * 100000000 * 2) / (3);
-            // The first two characters of i are kept as the prefix, so "12x34567890" becomes "12."
+            // The first two characters of i are kept as the prefix, so "1234x567890" becomes "12."
             // + (34567890 * 5 / 3).
             string msg_i = i.Substring(0, 2) + "." + resultat_i;
 
