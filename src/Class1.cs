@@ -34,6 +34,8 @@ namespace thread_class
             NetworkStream stream = socket.GetStream();
 
             int i;
+            String recu = "";
+            int fin;
 
             try
             {
@@ -41,22 +43,29 @@ namespace thread_class
                 while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     // Translate data bytes to a ASCII string.
-                    data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
-                    Console.WriteLine("Received: {0}", data);
+                    recu += System.Text.Encoding.ASCII.GetString(bytes, 0, i);
+                    // Each message ends with ';': a part of one waits for the next read, and
+                    // several in one read are taken one at a time.
+                    while ((fin = recu.IndexOf(';')) >= 0)
+                    {
+                        data = recu.Substring(0, fin + 1);
+                        recu = recu.Substring(fin + 1);
+                        Console.WriteLine("Received: {0}", data);
 
-                    //Convert the message
-                    try
-                    {
-                        string vrai_val = Program.Convert(data);
-                        Console.WriteLine(" -> " + vrai_val);
-                        Program.Ecrire_position(vrai_val);
+                        //Convert the message
+                        try
+                        {
+                            string vrai_val = Program.Convert(data);
+                            Console.WriteLine(" -> " + vrai_val);
+                            Program.Ecrire_position(vrai_val);
+                        }
+                        catch (FormatException e)
+                        {
+                            Console.WriteLine("{0}: Erreur ", e.GetType().Name);
+                        }
+                        // The raw text is logged even when decoding failed.
+                        Program.Ecrire_Log(data);
                     }
-                    catch (FormatException e)
-                    {
-                        Console.WriteLine("{0}: Erreur ", e.GetType().Name);
-                    }
-                    // The raw text is logged even when decoding failed.
-                    Program.Ecrire_Log(data);
 
                 }
             }
@@ -129,8 +138,8 @@ namespace thread_class
             string i = string.Empty;
             string theta = string.Empty;
 
-            // A short is enough because the caller passes at most 256 decoded bytes.
-            short n = 0;
+            // A message can be longer than one read, so the index is an int.
+            int n = 0;
             while (n < txt.Length && txt[n] != '|')
             {
                 msg += txt[n];

@@ -104,12 +104,17 @@ namespace thread_class.Tests
         {
             using var server = Start();
             using var client = Connect();
-            Send(client, Good);
+            // One message in two reads, then two messages in one.
+            Send(client, Good.Substring(0, 10));
+            Thread.Sleep(300);
+            Send(client, Good.Substring(10));
             server.WaitFor(" -> " + GoodValue);
             Server.Until(() => server.Read("curseur.txt") == GoodValue);
-            Send(client, Small);
+            Send(client, Good + Small);
             server.WaitFor(" -> " + SmallValue);
             Server.Until(() => server.Read("curseur.txt") == SmallValue);
+            Assert.Equal(2, server.Count(" -> " + GoodValue));
+            Assert.DoesNotContain("Erreur", server.Output);
         }
 
         [Fact]
@@ -119,7 +124,6 @@ namespace thread_class.Tests
             {
                 "pos;",                            // no '|'
                 "pos|I=12.345678;",                // no second '|'
-                "pos|I=12.345678|TH=98.765432",    // no ';'
                 "pos|I=12.34567|TH=98.765432;",    // i too short
                 "pos|I=1x.345678|TH=98.765432;",   // non-digit in i
                 "pos|I=12.345678|TH=98.7654x2;",   // non-digit in theta
