@@ -117,11 +117,15 @@ namespace thread_class
         }
 
 
+        // The clients' threads write curseur.txt and log.txt one at a time.
+        static readonly object verrou = new object();
+
         //Ecrire la position du curseur
         static public void Ecrire_position(string txt)
         {
             // The file is recreated on every call, so it only ever holds the most recent decoded
             // position.
+            lock (verrou)
             using (System.IO.StreamWriter file = new System.IO.StreamWriter(@"curseur.txt"))
             {
                 file.Write(txt);
@@ -203,6 +207,7 @@ namespace thread_class
         //Ecrire dans le fichier des logs
         static public void Ecrire_Log(string txt)
         {
+            lock (verrou)
             using (StreamWriter sw = File.AppendText(@"log.txt"))
             {
                 sw.WriteLine(DateTime.Now.ToLongTimeString() + " " + DateTime.Now.ToShortDateString() + "> " + txt);

@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace thread_class.Tests
@@ -151,10 +153,15 @@ namespace thread_class.Tests
             server.WaitFor("Connected! (1)");
             using var second = Connect();
             server.WaitFor("Connected! (2)");
-            Send(second, Small);
-            server.WaitFor(" -> " + SmallValue);
-            Send(first, Good);
-            server.WaitFor(" -> " + GoodValue);
+            // Both clients' threads write the two files at the same time; no line may be lost.
+            const int n = 300;
+            Parallel.Invoke(() => { for (int k = 0; k < n; k++) Send(first, Good); },
+                            () => { for (int k = 0; k < n; k++) Send(second, Small); });
+            Server.Until(() => server.Read("log.txt")?.Split('\n').Length == 2 * n + 3);
+            string[] lines = server.Read("log.txt").Split('\n');
+            Assert.Equal(n, lines.Count(line => line.EndsWith("> " + Good)));
+            Assert.Equal(n, lines.Count(line => line.EndsWith("> " + Small)));
+            Assert.Contains(server.Read("curseur.txt"), new[] { GoodValue, SmallValue });
         }
 
         [Fact]
