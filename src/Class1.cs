@@ -73,6 +73,10 @@ namespace thread_class
             {
                 Console.WriteLine("{0}: Erreur ", e.GetType().Name);
             }
+            finally
+            {
+                socket.Close();
+            }
 
         }
     }
