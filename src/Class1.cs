@@ -28,8 +28,6 @@ namespace thread_class
             Byte[] bytes = new Byte[256];
             String data = null;
 
-            data = null;
-
             // Get a stream object for reading and writing
             NetworkStream stream = socket.GetStream();
 
