@@ -268,7 +268,7 @@ namespace thread_class
 
                     // Each connection gets its own thread that reads until the client closes the
                     // connection.
-                    Client Client_1 = new Client(socket_clt, number);
+                    new Client(socket_clt, number);
                     number = number + 1;
 
 
